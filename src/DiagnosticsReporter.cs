@@ -86,7 +86,7 @@ namespace MorePlayersPlus
             Diag.Info("Session",
                 $"config: MaxPlayers={Plugin.MaxPlayersConfig.Value} " +
                 $"ExtraSpotSpacing={Plugin.ExtraSpotSpacing.Value} " +
-                $"MaxSideSpotDistance={Plugin.MaxExtraSpotDistance.Value} " +
+                $"MaxSideSpotDistance={Plugin.MaxSideSpotDistance.Value} " +
                 $"RequireClearLineOfFire={Plugin.RequireClearLineOfFire.Value} " +
                 $"AllowElevatedRearSpots={Plugin.AllowElevatedRearSpots.Value} " +
                 $"InBetweenSpots={Plugin.InBetweenSpots.Value} SqueezeLevels={Plugin.SqueezeLevels.Value} " +

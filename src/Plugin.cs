@@ -66,6 +66,7 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<bool> PaginateScoreboard;
     internal static ConfigEntry<bool> PaginatePauseMenu;
     internal static ConfigEntry<int> RowsPerPage;
+    internal static ConfigEntry<bool> PublishPresence;
     internal static ConfigEntry<bool> ShowLargeLobbiesInFilter;
     internal static ConfigEntry<int> DebugOverflowAfterPlayers;
     internal static ConfigEntry<bool> LogPerformance;
@@ -194,6 +195,12 @@ public class Plugin : BaseUnityPlugin
                 "How many players fit on one page of the scoreboard and Esc menu lists.",
                 new AcceptableValueRange<int>(4, MAX_MAX_PLAYERS)));
 
+        PublishPresence = Config.Bind(
+            SECTION_ADVANCED, "PublishPresence", true,
+            "Tell the lobby host that you have this mod by storing its version in your own lobby member data " +
+            "(an Epic lobby attribute named MPP). Vanilla players never read it. Lets a host that has this mod " +
+            "tell who can use features that need the mod on the player's own machine.");
+
         ShowLargeLobbiesInFilter = Config.Bind(
             SECTION_GENERAL, "ShowLargeLobbiesInFilter", true,
             "In the lobby browser, make the advanced filter's \"9-16\" player option also match lobbies of " +
@@ -218,10 +225,11 @@ public class Plugin : BaseUnityPlugin
     private void CreatePersistentComponents()
     {
         GameObject holder = new("MorePlayersPlus");
-        // DontDestroyOnLoad keeps this object, and the two components on it, alive across scene
+        // DontDestroyOnLoad keeps this object, and the components on it, alive across scene
         // loads.
         DontDestroyOnLoad(holder);
         holder.AddComponent<ListPager>();
+        holder.AddComponent<PresencePublisher>();
         holder.AddComponent<DiagnosticsReporter>();
     }
 }

@@ -1,0 +1,62 @@
+// Stand-in for UnityEngine.UI, UnityEngine.InputSystem and TMPro: only the members the plug-in
+// uses, written from its calls.
+namespace UnityEngine.UI
+{
+    public struct Navigation
+    {
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnRight { get; set; }
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public Navigation navigation { get; set; }
+    }
+
+    public class Button : Selectable
+    {
+    }
+
+    public class Slider : Selectable
+    {
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public float value { get; set; }
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public class Vector2Control
+    {
+        public Vector2 Value { get; set; }
+        public Vector2 ReadValue() => Value;
+    }
+
+    public class KeyControl
+    {
+        public bool wasPressedThisFrame { get; set; }
+    }
+
+    public class Mouse
+    {
+        public static Mouse current { get; set; }
+        public Vector2Control scroll { get; } = new Vector2Control();
+    }
+
+    public class Keyboard
+    {
+        public static Keyboard current { get; set; }
+        public KeyControl pageDownKey { get; } = new KeyControl();
+        public KeyControl pageUpKey { get; } = new KeyControl();
+    }
+}
+
+namespace TMPro
+{
+    public class TMP_Text : UnityEngine.MonoBehaviour
+    {
+        public string text { get; set; } = string.Empty;
+    }
+}
