@@ -75,7 +75,7 @@ namespace MorePlayersPlus
         private static void LogSession()
         {
             Diag.Info("Session",
-                $"MorePlayersPlus 1.0.2 | game {Application.version} | " +
+                $"MorePlayersPlus {Plugin.VERSION} | game {Application.version} | " +
                 $"Unity {Application.unityVersion} | {SystemInfo.operatingSystem}");
             Diag.Info("Session",
                 $"CPU {SystemInfo.processorType} x{SystemInfo.processorCount} | " +

@@ -3,6 +3,9 @@
 // hold the vanilla code its patches look for.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Epic.OnlineServices;
 using Epic.OnlineServices.Lobby;
@@ -22,6 +25,101 @@ public class CCommandAttribute : Attribute
 
     public string Name { get; }
     public string Description { get; }
+}
+
+/// <summary>The game console: runs the [CCommand] method named by a typed line, with its arguments.</summary>
+public static class GameConsole
+{
+    public static bool Run(string line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(a => a.IsDynamic ? Type.EmptyTypes : a.GetTypes())
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .FirstOrDefault(m => words.Length > 0 && m.GetCustomAttribute<CCommandAttribute>()?.Name == words[0]);
+        if (command == null)
+        {
+            return false;
+        }
+
+        object[] arguments = command.GetParameters()
+            .Select((p, i) => i + 1 < words.Length
+                ? Convert.ChangeType(words[i + 1], p.ParameterType, CultureInfo.InvariantCulture)
+                : p.DefaultValue)
+            .ToArray();
+        command.Invoke(null, arguments);
+        return true;
+    }
+}
+
+/// <summary>
+/// The game's scenes as the start and the tests load them: a hosted lobby with its menus and HUD,
+/// then a hole with its tee platforms on solid ground.
+/// </summary>
+public static class Scenes
+{
+    private static int lobbyNumber;
+
+    /// <summary>Hosts a new Epic lobby with the local player, the menus, the scoreboard and the pause menu.</summary>
+    public static void HostLobby()
+    {
+        PlayerLoop.UnloadScene();
+        NetworkServer.connections.Clear();
+        GameManager.RemotePlayers.Clear();
+        NetworkServer.active = NetworkClient.active = true;
+        BNetworkManager network = new GameObject("NetworkManager").AddComponent<BNetworkManager>();
+        NetworkManager.singleton = network;
+        new GameObject("CourseManager").AddComponent<CourseManager>();
+        new GameObject("Scoreboard").AddComponent<Scoreboard>();
+        PauseMenu pause = new GameObject("PauseMenu").AddComponent<PauseMenu>();
+        pause.resumeButton = new GameObject("Resume").AddComponent<Button>();
+        pause.exitGameButton = new GameObject("Exit game").AddComponent<Button>();
+        pause.allButtons.AddRange(new[] { pause.resumeButton, pause.exitGameButton });
+
+        MatchSetupMenu setup = new GameObject("MatchSetupMenu").AddComponent<MatchSetupMenu>();
+        setup.maxPlayersSlider = setup.gameObject.AddComponent<Slider>();
+        setup.playerCountRecommendation = new GameObject("Player count recommendation");
+        setup.playerCountRecommendation.AddComponent<TMP_Text>().text = "Recommended: 8 players or fewer.";
+        setup.playerCountRecommendation.SetActive(false);
+        new GameObject("LobbyInitializationMenu").AddComponent<LobbyInitializationMenu>().maxPlayersSlider =
+            new GameObject("Max players slider").AddComponent<Slider>();
+        LobbyBrowser browser = new GameObject("LobbyBrowser").AddComponent<LobbyBrowser>();
+        browser.advancedFilters = browser.gameObject.AddComponent<LobbyBrowserAdvancedFilters>();
+        foreach (int size in new[] { 4, 8, 16, 24, 40, 64 })
+        {
+            browser.foundLobbies.Add(new BEosLobby { Id = $"public-{size}", MaxMembers = size });
+        }
+
+        BEosLobby lobby = new BEosLobby { Id = $"lobby-{++lobbyNumber}", MaxMembers = 64, LocalUserId = new ProductUserId("local") };
+        BEosLobbyManager.CurrentLobby = lobby;
+        GameManager.LocalPlayerInfo = network.ServerAddPlayer(lobby.LocalUserId.Id, new BEosLobbyMember(), true);
+    }
+
+    /// <summary>Loads a hole: two tee platforms on ground, a tower in front of one side and a mound behind.</summary>
+    public static void LoadHole()
+    {
+        new GameObject("GolfTeeManager").AddComponent<GolfTeeManager>();
+        Box("Ground A", new Vector3(2f, -0.5f, 0f), new Vector3(26f, 1f, 30f));
+        Box("Tower", new Vector3(9f, 5f, 4f), new Vector3(2f, 10f, 2f));
+        Box("Mound", new Vector3(0f, 1f, -6f), new Vector3(8f, 4f, 2f));
+        Box("Ground B", new Vector3(100f, -0.5f, 0f), new Vector3(30f, 1f, 30f));
+        foreach ((string name, float x) in new[] { ("Tee platform A", 0f), ("Tee platform B", 100f) })
+        {
+            GameObject platform = new GameObject(name);
+            platform.transform.position = new Vector3(x, 0f, 0f);
+            platform.AddComponent<GolfTeeingPlatform>();
+        }
+
+        CourseManager.Instance.holeIndex++;
+    }
+
+    private static void Box(string name, Vector3 center, Vector3 size)
+    {
+        GameObject box = new GameObject(name);
+        box.transform.position = center;
+        box.transform.localScale = size;
+        box.AddComponent<Collider>();
+    }
 }
 
 public abstract class SingletonBehaviour<T> : MonoBehaviour where T : SingletonBehaviour<T>
@@ -114,6 +212,29 @@ public class GolfTeeingPlatform : MonoBehaviour
     public int MinPlayerCount { get; set; }
     public TeeingPlatformSettings Settings { get; set; } = new TeeingPlatformSettings();
 
+    /// <summary>Lays out the vanilla tees in a line along the platform, centred on it.</summary>
+    private void Awake()
+    {
+        teeingSpots = new TeeingSpot[Settings.MaxTeeCount];
+        Quaternion rotation = transform.rotation;
+        for (int i = 0; i < teeingSpots.Length; i++)
+        {
+            float x = (i - (teeingSpots.Length - 1) / 2f) * Settings.DistanceBetweenTees;
+            Vector3 tee = transform.position + transform.right * x + Vector3.up * Settings.TeeVerticalOffset;
+            teeingSpots[i] = new TeeingSpot
+            {
+                teeingPlatform = this,
+                teePrefab = Settings.TeePrefab,
+                teeWorldPosition = tee,
+                teeWorldRotation = rotation,
+                playerWorldPosition = Settings.TeePrefab.GetPlayerWorldSpawnPosition(Matrix4x4.TRS(tee, rotation, Vector3.one)),
+                playerWorldRotation = rotation
+            };
+        }
+
+        GolfTeeManager.Instance.allTeeingPlaforms.Add(this);
+    }
+
     public int GetAvailableTeeingSpotCount()
     {
         int count = 0;
@@ -178,6 +299,13 @@ public class Scoreboard : SingletonBehaviour<Scoreboard>
     public void Refresh()
     {
         int players = CourseManager.CountTotalActivePlayers();
+        while (entries.Count < players)
+        {
+            GameObject row = new GameObject("Scoreboard row " + entries.Count);
+            row.transform.parent = transform;
+            entries.Add(row.AddComponent<ScoreboardEntry>());
+        }
+
         for (int i = 0; i < entries.Count; i++)
         {
             entries[i].gameObject.SetActive(i < players);
@@ -230,6 +358,18 @@ public class PauseMenu : SingletonBehaviour<PauseMenu>
     public void UpdatePlayerEntries()
     {
         int players = CourseManager.CountTotalActivePlayers();
+        while (playerEntries.Count < players)
+        {
+            GameObject row = new GameObject("Player row " + playerEntries.Count);
+            row.transform.parent = transform;
+            PauseMenuPlayerEntry entry = row.AddComponent<PauseMenuPlayerEntry>();
+            entry.volumeSlider = row.AddComponent<PlayerVolumeSlider>();
+            entry.volumeSlider.Slider = row.AddComponent<Slider>();
+            entry.kickButton = row.AddComponent<Button>();
+            entry.muteButton = row.AddComponent<Button>();
+            playerEntries.Add(entry);
+        }
+
         for (int i = 0; i < playerEntries.Count; i++)
         {
             playerEntries[i].gameObject.SetActive(i < players);
@@ -260,6 +400,15 @@ public class MatchSetupMenu : MonoBehaviour
     {
         Action<int> apply = value => maxPlayers = Math.Min(value, 16);
         apply(savedMaxPlayers);
+        BNetworkManager.MaxPlayers = maxPlayers;
+    }
+
+    /// <summary>The slider's value-changed handler: the warning follows it and the server applies it.</summary>
+    public void OnMaxPlayersSliderMoved(float value)
+    {
+        maxPlayersSlider.value = value;
+        OnMaxPlayersSliderValueChange();
+        LoadValues((int)maxPlayersSlider.value);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -314,18 +463,28 @@ public class LobbyBrowserAdvancedFilters : MonoBehaviour
     }
 
     public FilterData filterData;
+
+    /// <summary>Chooses a player-count option such as "9-16": its upper bound is the filter's maximum.</summary>
+    public void SetPlayerCountOption(string option) =>
+        filterData.MaxPlayerCount = int.Parse(option.Substring(option.IndexOf('-') + 1), CultureInfo.InvariantCulture);
 }
 
 public class LobbyBrowser : MonoBehaviour
 {
+    /// <summary>The public lobbies the Epic lobby search returned.</summary>
+    public readonly List<BEosLobby> foundLobbies = new List<BEosLobby>();
+    public LobbyBrowserAdvancedFilters advancedFilters;
+
+    public List<BEosLobby> Search() => FilterLobbies(foundLobbies);
+
     /// <summary>Keeps the lobbies whose size fits the advanced filter's player option.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public List<BEosLobby> FilterLobbies(List<BEosLobby> lobbies, LobbyBrowserAdvancedFilters.FilterData filter)
+    public List<BEosLobby> FilterLobbies(List<BEosLobby> lobbies)
     {
         List<BEosLobby> matches = new List<BEosLobby>();
         foreach (BEosLobby lobby in lobbies)
         {
-            if (lobby.MaxMembers <= filter.MaxPlayerCount)
+            if (lobby.MaxMembers <= advancedFilters.filterData.MaxPlayerCount)
             {
                 matches.Add(lobby);
             }
@@ -423,6 +582,42 @@ public class BNetworkManager : NetworkManager
 
     public readonly Dictionary<int, ulong> playerGuidPerConnectionId = new Dictionary<int, ulong>();
     public readonly Dictionary<int, ProductUserId> productUserIdPerConnectionId = new Dictionary<int, ProductUserId>();
+
+    /// <summary>
+    /// A player joins the hosted lobby: a Mirror connection, an Epic member, a player object in the
+    /// course, and a place on the red team, or on the blue one when red is full.
+    /// </summary>
+    public PlayerInfo ServerAddPlayer(string userId, BEosLobbyMember member, bool isLocal)
+    {
+        int connectionId = NetworkServer.connections.Count;
+        NetworkServer.connections[connectionId] = new NetworkConnectionToClient(connectionId);
+        ProductUserId productUserId = new ProductUserId(userId);
+        productUserIdPerConnectionId[connectionId] = productUserId;
+        playerGuidPerConnectionId[connectionId] = (ulong)(1000 + connectionId);
+        BEosLobbyManager.CurrentLobby.Members[productUserId] = member;
+
+        GameObject body = new GameObject(userId);
+        body.AddComponent<Rigidbody>();
+        body.AddComponent<PlayerMovement>();
+        body.AddComponent<Hittable>();
+        PlayerInfo player = body.AddComponent<PlayerInfo>();
+        player.isLocalPlayer = isLocal;
+        CourseManager.Instance.activePlayers.Add(player);
+        if (!isLocal)
+        {
+            GameManager.RemotePlayers.Add(player);
+        }
+
+        foreach (MatchSetupMenu menu in FindObjectsByType<MatchSetupMenu>(FindObjectsSortMode.None))
+        {
+            if (!menu.TrySetTeam(PlayerTeam.Red))
+            {
+                menu.TrySetTeam(PlayerTeam.Blue);
+            }
+        }
+
+        return player;
+    }
 
     public bool ServerTryGetEosPlayerProductUserId(NetworkConnectionToClient connection, out ProductUserId productUserId) =>
         productUserIdPerConnectionId.TryGetValue(connection.connectionId, out productUserId);

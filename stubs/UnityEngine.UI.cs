@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine.UI, UnityEngine.InputSystem and TMPro: only the members the plug-in
 // uses, written from its calls.
+using System;
+
 namespace UnityEngine.UI
 {
     public struct Navigation
@@ -21,8 +23,10 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         public float minValue { get; set; }
+        private float current;
+
         public float maxValue { get; set; } = 1f;
-        public float value { get; set; }
+        public float value { get => current; set => current = Math.Clamp(value, minValue, maxValue); }
     }
 }
 
@@ -32,6 +36,7 @@ namespace UnityEngine.InputSystem
     {
         public Vector2 Value { get; set; }
         public Vector2 ReadValue() => Value;
+        internal void Reset() => Value = default;
     }
 
     public class KeyControl
@@ -50,6 +55,8 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; set; }
         public KeyControl pageDownKey { get; } = new KeyControl();
         public KeyControl pageUpKey { get; } = new KeyControl();
+
+        internal void Reset() => pageDownKey.wasPressedThisFrame = pageUpKey.wasPressedThisFrame = false;
     }
 }
 

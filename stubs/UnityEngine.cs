@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -27,9 +28,7 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
+        public static void DontDestroyOnLoad(Object target) => ((GameObject)target).persistent = true;
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             GameObject.All.SelectMany(g => g.components).OfType<T>().ToArray();
@@ -44,6 +43,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         internal float destroyAt = float.PositiveInfinity;
+        internal bool persistent;
 
         public GameObject(string name)
         {
@@ -65,6 +65,11 @@ namespace UnityEngine
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
+            if (activeSelf)
+            {
+                PlayerLoop.Send(component, "Awake");
+            }
+
             return component;
         }
 
@@ -100,7 +105,63 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
+        internal bool started;
+
         public bool enabled { get; set; } = true;
+    }
+
+    /// <summary>
+    /// The engine's frame loop: each Step runs Start once, then Update and OnGUI on every enabled
+    /// behaviour of an active object, and removes the objects whose Destroy time has come.
+    /// </summary>
+    public static class PlayerLoop
+    {
+        public static void Step(float deltaTime)
+        {
+            Time.unscaledDeltaTime = deltaTime;
+            Time.unscaledTime += deltaTime;
+            foreach (Behaviour behaviour in LiveBehaviours().Where(b => !b.started))
+            {
+                behaviour.started = true;
+                Send(behaviour, "Start");
+            }
+
+            foreach (Behaviour behaviour in LiveBehaviours())
+            {
+                Send(behaviour, "Update");
+            }
+
+            GUI.Drawn.Clear();
+            foreach (Behaviour behaviour in LiveBehaviours())
+            {
+                Send(behaviour, "OnGUI");
+            }
+
+            GameObject.All.RemoveAll(g => g.destroyAt <= Time.unscaledTime);
+            InputSystem.Mouse.current?.scroll.Reset();
+            InputSystem.Keyboard.current?.Reset();
+        }
+
+        /// <summary>Loading a scene destroys every object not kept with DontDestroyOnLoad.</summary>
+        public static void UnloadScene() => GameObject.All.RemoveAll(g => !g.persistent);
+
+        private static List<Behaviour> LiveBehaviours() =>
+            GameObject.All.Where(g => g.activeSelf).SelectMany(g => g.components.OfType<Behaviour>())
+                .Where(b => b.enabled).ToList();
+
+        internal static void Send(Component component, string message)
+        {
+            MethodInfo method = component.GetType().GetMethod(message,
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            try
+            {
+                method?.Invoke(component, null);
+            }
+            catch (TargetInvocationException exception)
+            {
+                Console.WriteLine($"{component.GetType().Name}.{message}: {exception.InnerException}");
+            }
+        }
     }
 
     public class MonoBehaviour : Behaviour
@@ -316,11 +377,57 @@ namespace UnityEngine
                                    QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
+        /// <summary>Every enabled collider is an axis-aligned box the size of its transform's scale.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
                                    int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            return false;
+            float nearest = maxDistance;
+            bool found = false;
+            foreach (Collider collider in GameObject.All.Where(g => g.activeSelf && (layerMask & (1 << g.layer)) != 0)
+                         .SelectMany(g => g.components.OfType<Collider>()).Where(c => c.enabled))
+            {
+                if (HitBox(origin, direction, collider.transform, out float distance, out Vector3 normal) &&
+                    distance <= nearest)
+                {
+                    nearest = distance;
+                    found = true;
+                    hitInfo = new RaycastHit { point = origin + direction * distance, normal = normal, collider = collider };
+                }
+            }
+
+            return found;
+        }
+
+        private static bool HitBox(Vector3 origin, Vector3 direction, Transform box, out float enter, out Vector3 normal)
+        {
+            float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z };
+            float[] c = { box.position.x, box.position.y, box.position.z };
+            float[] h = { box.localScale.x / 2f, box.localScale.y / 2f, box.localScale.z / 2f };
+            float[] n = new float[3];
+            enter = float.NegativeInfinity;
+            float exit = float.PositiveInfinity;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Math.Abs(d[axis]) < 1e-6f)
+                {
+                    if (Math.Abs(o[axis] - c[axis]) > h[axis]) { normal = default; return false; }
+                    continue;
+                }
+
+                float t1 = (c[axis] - h[axis] - o[axis]) / d[axis], t2 = (c[axis] + h[axis] - o[axis]) / d[axis];
+                if (Math.Min(t1, t2) > enter)
+                {
+                    enter = Math.Min(t1, t2);
+                    Array.Clear(n);
+                    n[axis] = d[axis] > 0 ? -1f : 1f;
+                }
+
+                exit = Math.Min(exit, Math.Max(t1, t2));
+            }
+
+            normal = new Vector3(n[0], n[1], n[2]);
+            return enter >= 0f && enter <= exit;
         }
     }
 
