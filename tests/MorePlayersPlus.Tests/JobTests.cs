@@ -9,10 +9,6 @@ namespace MorePlayersPlus.Tests;
 [Collection("plugin")]
 public class JobTests
 {
-    public JobTests(PluginFixture fixture)
-    {
-    }
-
     [Fact]
     public void LoadWritesEverySettingClampsAndPatches()
     {

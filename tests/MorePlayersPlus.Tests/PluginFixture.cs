@@ -2,9 +2,7 @@
 // Chainloader, a hosted lobby and a hole on the stand-in game.
 using System;
 using System.IO;
-using System.Linq;
 using BepInEx.Bootstrap;
-using MorePlayersPlus;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
