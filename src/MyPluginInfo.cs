@@ -10,5 +10,5 @@ public static class MyPluginInfo
     /// </summary>
     public const string PLUGIN_GUID = "MorePlayersPlus";
     public const string PLUGIN_NAME = "More Players Plus";
-    public const string PLUGIN_VERSION = "1.0.2";
+    public const string PLUGIN_VERSION = "1.1.1";
 }

@@ -27,14 +27,15 @@ public class CCommandAttribute : Attribute
     public string Description { get; }
 }
 
-/// <summary>The game console: runs the [CCommand] method named by a typed line, with its arguments.</summary>
+/// <summary>The game console: runs the [CCommand] method, in a mod built against the game, named by a typed line.</summary>
 public static class GameConsole
 {
     public static bool Run(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => a.IsDynamic ? Type.EmptyTypes : a.GetTypes())
+            .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(GameConsole).Assembly.GetName().Name))
+            .SelectMany(a => a.GetTypes())
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             .FirstOrDefault(m => words.Length > 0 && m.GetCustomAttribute<CCommandAttribute>()?.Name == words[0]);
         if (command == null)
