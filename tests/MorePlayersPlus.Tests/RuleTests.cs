@@ -28,8 +28,7 @@ public class RuleTests
     [Fact]
     public void SpotCandidatesKeepTierOrderDistanceAndSqueezeCap()
     {
-        float[] vanilla = { -2f, 0f, 2f };
-        IReadOnlyList<SpotOffset> spots = Generate(vanilla, 2f, 12f, true, true, 2);
+        IReadOnlyList<SpotOffset> spots = Generate(2f, 2);
 
         for (int i = 1; i < spots.Count; i++)
         {
@@ -37,13 +36,13 @@ public class RuleTests
         }
 
         Assert.All(spots.Where(s => s.Tier != SpotTier.Squeeze && s.Tier != SpotTier.InBetween),
-            s => Assert.True(Math.Sqrt((s.X * s.X) + (s.Z * s.Z)) <= 12f, $"{s.X},{s.Z} beyond the limit"));
+            s => Assert.True(Math.Sqrt((s.X * s.X) + (s.Z * s.Z)) <= MAX_DISTANCE, $"{s.X},{s.Z} beyond the limit"));
         Assert.Contains(spots, s => s.Tier == SpotTier.ElevatedRear);
         Assert.Equal(new[] { 1f, -1f, 3f, -3f },
             spots.Where(s => s.Tier == SpotTier.InBetween).Select(s => s.X));
 
-        Assert.Equal(Shape(spots), Shape(Generate(vanilla, 2f, 12f, true, true, 5)));
-        Assert.Empty(Generate(vanilla, 0f, 12f, true, true, 2));
+        Assert.Equal(Shape(spots), Shape(Generate(2f, 5)));
+        Assert.Empty(Generate(0f, 2));
     }
 
     [Fact]
@@ -103,9 +102,10 @@ public class RuleTests
         Assert.Contains("No '<LoadValues>b__*' method found on Scoreboard", log);
     }
 
-    private static IReadOnlyList<SpotOffset> Generate(
-        float[] vanilla, float spacing, float maxDistance, bool elevated, bool inBetween, int squeeze) =>
-        SpotCandidates.GenerateForPlatform(vanilla, spacing, 3f, maxDistance, elevated, inBetween, squeeze, 0.05f);
+    private const float MAX_DISTANCE = 12f;
+
+    private static IReadOnlyList<SpotOffset> Generate(float spacing, int squeeze) =>
+        SpotCandidates.GenerateForPlatform(new[] { -2f, 0f, 2f }, spacing, 3f, MAX_DISTANCE, true, true, squeeze, 0.05f);
 
     private static string Shape(IEnumerable<SpotOffset> spots) =>
         string.Join(";", spots.Select(s => $"{s.X},{s.Z},{s.Tier}"));
