@@ -27,14 +27,18 @@ public class CCommandAttribute : Attribute
     public string Description { get; }
 }
 
-/// <summary>The game console: runs the [CCommand] method, in a mod built against the game, named by a typed line.</summary>
+/// <summary>
+/// The game console: runs the [CCommand] method, in a plug-in the Chainloader loaded, named by a typed
+/// line; an argument that does not fit its parameter gets an answer instead of a run.
+/// </summary>
 public static class GameConsole
 {
     public static bool Run(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
-            .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(GameConsole).Assembly.GetName().Name))
+        MethodInfo command = BepInEx.Bootstrap.Chainloader.PluginInfos.Values
+            .Select(p => p.Instance.GetType().Assembly)
+            .Distinct()
             .SelectMany(a => a.GetTypes())
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             .FirstOrDefault(m => words.Length > 0 && m.GetCustomAttribute<CCommandAttribute>()?.Name == words[0]);
@@ -43,11 +47,21 @@ public static class GameConsole
             return false;
         }
 
-        object[] arguments = command.GetParameters()
-            .Select((p, i) => i + 1 < words.Length
-                ? Convert.ChangeType(words[i + 1], p.ParameterType, CultureInfo.InvariantCulture)
-                : p.DefaultValue)
-            .ToArray();
+        object[] arguments;
+        try
+        {
+            arguments = command.GetParameters()
+                .Select((p, i) => i + 1 < words.Length
+                    ? Convert.ChangeType(words[i + 1], p.ParameterType, CultureInfo.InvariantCulture)
+                    : p.DefaultValue)
+                .ToArray();
+        }
+        catch (Exception e) when (e is FormatException || e is OverflowException)
+        {
+            Debug.Log($"Invalid argument for {words[0]}: {string.Join(" ", words.Skip(1))}");
+            return true;
+        }
+
         command.Invoke(null, arguments);
         return true;
     }
@@ -465,9 +479,20 @@ public class LobbyBrowserAdvancedFilters : MonoBehaviour
 
     public FilterData filterData;
 
-    /// <summary>Chooses a player-count option such as "9-16": its upper bound is the filter's maximum.</summary>
-    public void SetPlayerCountOption(string option) =>
-        filterData.MaxPlayerCount = int.Parse(option.Substring(option.IndexOf('-') + 1), CultureInfo.InvariantCulture);
+    /// <summary>
+    /// Chooses a player-count option such as "9-16": its upper bound is the filter's maximum. Returns
+    /// false, and keeps the filter, when the bound is not a number.
+    /// </summary>
+    public bool SetPlayerCountOption(string option)
+    {
+        if (!int.TryParse(option.Substring(option.IndexOf('-') + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int bound))
+        {
+            return false;
+        }
+
+        filterData.MaxPlayerCount = bound;
+        return true;
+    }
 }
 
 public class LobbyBrowser : MonoBehaviour
