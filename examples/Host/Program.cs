@@ -104,8 +104,8 @@ while ((line = Console.ReadLine()) != null)
                 ? $"joined {team}: {setup.teamSizes[team]} players"
                 : setup.teamChangeFailureMessage);
             break;
-        case "search" when words.Length > 1 && words[1].Contains('-') && Find<LobbyBrowser>().advancedFilters.SetPlayerCountOption(words[1]):
-            LobbyBrowser browser = Find<LobbyBrowser>();
+        case "search" when words.Length > 1 && words[1].Contains('-') && Find<LobbyBrowser>() is LobbyBrowser browser &&
+                           browser.advancedFilters.SetPlayerCountOption(words[1]):
             Console.WriteLine("lobbies found (max players): " + string.Join(" ", browser.Search().Select(l => l.MaxMembers)));
             break;
         case "teeoff":
