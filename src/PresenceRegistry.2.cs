@@ -92,8 +92,13 @@ namespace MorePlayersPlus
             }
             // Steam lobby data only: no lobby (LAN / direct connect) just does nothing.
             Steamworks.Data.Lobby lobby = default;
-            if (!BNetworkManager.TryGetSteamLobby(ref lobby)
-                || lobby.Id.Value == lastPublishedLobbyId)
+            if (!BNetworkManager.TryGetSteamLobby(ref lobby))
+            {
+                // Forgetting the lobby when there is none makes rejoining the same lobby publish again.
+                lastPublishedLobbyId = 0;
+                return;
+            }
+            if (lobby.Id.Value == lastPublishedLobbyId)
             {
                 return;
             }
