@@ -90,7 +90,7 @@ namespace MorePlayersPlus
             {
                 return;
             }
-            // Steam lobby data only: no lobby (LAN / direct connect) just does nothing.
+            // Steam lobby data only: no lobby (LAN / direct connect) publishes nothing.
             Steamworks.Data.Lobby lobby = default;
             if (!BNetworkManager.TryGetSteamLobby(ref lobby))
             {
