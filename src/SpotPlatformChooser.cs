@@ -10,12 +10,13 @@ namespace MorePlayersPlus
     internal static class SpotPlatformChooser
     {
         /// <summary>
-        /// The usable platform with the lowest tier; between equal tiers the smaller rest wins,
-        /// and a full tie keeps the earlier platform. Returns -1 when no platform is usable.
+        /// The usable platform with the lowest tier; between equal tiers the one with fewer extras
+        /// added wins, and a full tie keeps the earlier platform. Returns -1 when no platform is
+        /// usable.
         /// </summary>
-        internal static int Choose(IReadOnlyList<(bool Usable, SpotTier Tier, int Remaining)> platforms)
+        internal static int Choose(IReadOnlyList<(bool Usable, SpotTier Tier, int AddedSoFar)> platforms)
         {
-            int myPlatform = -1;
+            int chosen = -1;
             for (int i = 0; i < platforms.Count; i++)
             {
                 if (!platforms[i].Usable)
@@ -25,30 +26,30 @@ namespace MorePlayersPlus
 
                 // The first usable platform is taken unconditionally so there is always a current
                 // one to compare against.
-                bool unset = myPlatform < 0;
-                // IsBetter is strict, so equal tier and rest never replace the earlier platform;
-                // that keeps the result the same on every machine.
+                bool unset = chosen < 0;
+                // IsBetter is strict, so equal tier and extras added never replace the earlier
+                // platform; that keeps the result the same on every machine.
                 if (unset || IsBetter(
-                        candidate: platforms[i], current: platforms[myPlatform]))
+                        candidate: platforms[i], current: platforms[chosen]))
                 {
-                    myPlatform = i;
+                    chosen = i;
                 }
             }
 
-            return myPlatform;
+            return chosen;
         }
 
         private static bool IsBetter(
-            (bool Usable, SpotTier Tier, int Remaining) candidate,
-            (bool Usable, SpotTier Tier, int Remaining) current)
+            (bool Usable, SpotTier Tier, int AddedSoFar) candidate,
+            (bool Usable, SpotTier Tier, int AddedSoFar) current)
         {
             if (candidate.Tier != current.Tier)
             {
-                // A lower tier wins regardless of how many spots remain on either platform.
+                // A lower tier wins regardless of how many extras either platform has had added.
                 return candidate.Tier < current.Tier;
             }
 
-            return candidate.Remaining < current.Remaining;
+            return candidate.AddedSoFar < current.AddedSoFar;
         }
     }
 }

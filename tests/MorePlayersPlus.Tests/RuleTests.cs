@@ -46,7 +46,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void SpotPlatformChooserPrefersTierThenRestThenOrder()
+    public void SpotPlatformChooserPrefersTierThenFewerAddedThenOrder()
     {
         Assert.Equal(1, SpotPlatformChooser.Choose(new[]
         {
