@@ -224,9 +224,8 @@ namespace MorePlayersPlus
 
             if (NetworkClient.active)
             {
-                // Mirror reports round-trip time in seconds; it is multiplied by 1000 for
-                // milliseconds.
-                return $"net rtt {NetworkTime.rtt * 1000:0} ms";
+                // Mirror reports round-trip time in seconds; it is converted to milliseconds.
+                return $"net rtt {NetworkTime.rtt * MS_PER_SECOND:0} ms";
             }
 
             return "net offline";
