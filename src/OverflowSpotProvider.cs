@@ -672,10 +672,10 @@ internal static class OverflowSpotProvider
     {
         // Squared distances avoid a square root: MinGap 0.8 gives 0.64, so tees 0.7 m apart (0.49)
         // are too close. Because the test is strict, tees exactly 0.8 m apart pass.
-        float minDistance = minGap * minGap;
+        float minDistanceSquared = minGap * minGap;
         foreach (Vector3 other in others)
         {
-            if ((other - position).sqrMagnitude < minDistance)
+            if ((other - position).sqrMagnitude < minDistanceSquared)
             {
                 return true;
             }
