@@ -4,6 +4,7 @@
  * temporary spheres. PreviewSpots hands each platform the marker budget still left,
  * PreviewPlatform logs and places up to that many, and CreateMarker colours each marker by tier.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace MorePlayersPlus;
@@ -56,8 +57,8 @@ internal static class PreviewSpotsCommand
     {
         // Measuring here fills the same cache spawn placement uses, so the preview shows the
         // candidates placement will draw from.
-        OverflowSpotProvider.GetPreview(platform, out System.Collections.Generic.IReadOnlyList<OverflowSpotProvider.Candidate> candidates,
-                        out System.Collections.Generic.IReadOnlyList<string> report);
+        OverflowSpotProvider.GetPreview(platform, out IReadOnlyList<OverflowSpotProvider.Candidate> candidates,
+                                        out IReadOnlyList<string> report);
 
         string activity = OverflowSpotProvider.WasMeasuredWhileActive(platform)
             ? string.Empty
