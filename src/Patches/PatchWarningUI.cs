@@ -22,31 +22,31 @@ internal static class PatchWarningUI
     /// </summary>
     private static void Postfix(MatchSetupMenu __instance)
     {
-        GameObject? highlightText = __instance.playerCountRecommendation;
-        if (highlightText == null)
+        GameObject? recommendation = __instance.playerCountRecommendation;
+        if (recommendation == null)
         {
             return;
         }
 
         // includeInactive finds the label even while its object is hidden.
-        TMP_Text? tmp = highlightText.GetComponentInChildren<TMP_Text>(includeInactive: true);
-        if (tmp == null)
+        TMP_Text? label = recommendation.GetComponentInChildren<TMP_Text>(includeInactive: true);
+        if (label == null)
         {
             return;
         }
 
         // Captured once, on the first call that finds the label, before any warning is written;
         // later calls never overwrite it, so restoring shows the stock text.
-        _originalText ??= tmp.text;
+        _originalText ??= label.text;
 
         // Strictly greater: a slider at exactly 32 shows the original label.
         if (__instance.maxPlayersSlider.value > WARNING_THRESHOLD)
         {
-            tmp.text = WARNING_TEXT;
+            label.text = WARNING_TEXT;
         }
         else if (_originalText != null)
         {
-            tmp.text = _originalText;
+            label.text = _originalText;
         }
     }
 }
