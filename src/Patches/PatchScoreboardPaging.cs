@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace MorePlayersPlus.Patches
 {
@@ -154,9 +155,9 @@ namespace MorePlayersPlus.Patches
                 return;
             }
 
-            foreach (UnityEngine.UI.Button button in menu.allButtons)
+            foreach (Button button in menu.allButtons)
             {
-                UnityEngine.UI.Navigation navigation = button.navigation;
+                Navigation navigation = button.navigation;
                 // Navigation is a struct copy, so it must be assigned back to the button for
                 // selectOnRight to take effect.
                 navigation.selectOnRight = visible[0].volumeSlider.Slider;
@@ -188,7 +189,7 @@ namespace MorePlayersPlus.Patches
         }
     }
 
-    /// <summary>The two scoreboards' paging state, and the logging both share.</summary>
+    /// <summary>The scoreboard's and the pause menu's paging state, and the logging both share.</summary>
     static class PagingState
     {
         internal static int ScoreboardPage;
@@ -243,7 +244,7 @@ namespace MorePlayersPlus.Patches
     /// </summary>
     static class PatchLoadValuesLambda
     {
-        internal static void Apply(HarmonyLib.Harmony harmony)
+        internal static void Apply(Harmony harmony)
         {
             // Names are matched by substring, so every lambda whose generated name contains the
             // fragment is patched.
@@ -251,7 +252,7 @@ namespace MorePlayersPlus.Patches
             ApplyTo(harmony, typeof(LobbyInitializationMenu), "<LoadSaveDataAndInitialize>b__");
         }
 
-        static void ApplyTo(HarmonyLib.Harmony harmony, Type owner, string lambdaNamePart)
+        static void ApplyTo(Harmony harmony, Type owner, string lambdaNamePart)
         {
             // A game patch can rename a compiler-generated lambda without changing behaviour.
             // That must be visible in LogOutput.log instead of aborting the whole mod load.
