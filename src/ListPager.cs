@@ -1,6 +1,7 @@
 using System;
 using MorePlayersPlus.Patches;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace MorePlayersPlus
 {
@@ -136,8 +137,7 @@ namespace MorePlayersPlus
         {
             int delta = 0;
 
-            UnityEngine.InputSystem.Mouse mouse =
-                UnityEngine.InputSystem.Mouse.current;
+            Mouse mouse = Mouse.current;
             // Either device may be absent, such as on a machine with no mouse, so each one is
             // checked for null.
             if (mouse != null)
@@ -155,8 +155,7 @@ namespace MorePlayersPlus
                 }
             }
 
-            UnityEngine.InputSystem.Keyboard keyboard =
-                UnityEngine.InputSystem.Keyboard.current;
+            Keyboard keyboard = Keyboard.current;
             if (keyboard != null)
             {
                 if (keyboard.pageDownKey.wasPressedThisFrame)
